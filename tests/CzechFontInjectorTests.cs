@@ -1,0 +1,190 @@
+using System.Text.Json;
+using AssetsTools.NET.Extra;
+using GameFriend.Unity;
+using static GameFriend.Tests.AssetsFileBuilder;
+
+namespace GameFriend.Tests;
+
+public class CzechFontInjectorTests
+{
+    private const int AtlasWidth = 64;
+    private const long AtlasPathId = 1, FontPathId = 2;
+    private const int GlyphTable = 180; // where Font's glyph count stands, after its names and point size
+
+    /// <summary>A Czech glyph of czech_glyphs.json, its bitmap filled with Value.</summary>
+    private record Glyph(int Unicode, int W, int H, byte Value);
+
+    private static readonly Glyph Aacute = new(225, 6, 5, 0xA1), Ccaron = new(269, 5, 7, 0xC2), Rcaron = new(345, 4, 4, 0xD3);
+
+    /// <summary>Font "Test SDF": glyphs 1 to 3 in rows 0 to 19 of its atlas, and a char a glyph each.</summary>
+    private static byte[] Font(params uint[] unicodes) => Data(w =>
+    {
+        w.Write(new byte[28]);
+        WriteString(w, "Test SDF");
+        w.Write(new byte[20]);
+        WriteString(w, "");
+        WriteString(w, "");
+        w.Write(new byte[20]);
+        WriteString(w, "Test");
+        WriteString(w, "Regular");
+        w.Write(74);
+        w.Write(new byte[68]);
+        w.Write(unicodes.Length);
+        for (int i = 0; i < unicodes.Length; i++)
+        {
+            w.Write(i + 1);
+            foreach (float metric in new[] { 8f, 10f, 0f, 10f, 9f }) w.Write(metric);
+            foreach (int r in new[] { 4 + 12 * i, 0, 8, 20 }) w.Write(r);
+            w.Write(1f);
+            w.Write(0);
+            w.Write(0);
+        }
+        w.Write(unicodes.Length);
+        for (int i = 0; i < unicodes.Length; i++)
+        {
+            w.Write(0);
+            w.Write(unicodes[i]);
+            w.Write(i + 1);
+            w.Write(1f);
+        }
+        w.Write(1);
+        w.Write(0);
+        w.Write(AtlasPathId);
+        w.Write(new byte[3000]);
+    });
+
+    /// <summary>
+    /// Writes fonts.assets (its atlas Texture2D streamed from fonts.assets.resS, and the font), the
+    /// glyphs folder and classdata.tpk.
+    /// </summary>
+    private static string Setup(TempFolder t, int atlasHeight, uint[] fontChars, params Glyph[] glyphs)
+    {
+        var builder = new AssetsFileBuilder();
+        int texture = builder.AddType(28, new Node[] { new(0, "Texture2D", "Base") }
+            .Concat(StringNode(1, "m_Name"))
+            .Append(new(1, "int", "m_Width", 4)).Append(new(1, "int", "m_Height", 4))
+            .Append(new(1, "StreamingInfo", "m_StreamData")).Append(new(2, "unsigned int", "offset", 4))
+            .Append(new(2, "unsigned int", "size", 4)).Concat(StringNode(2, "path")));
+        int behaviour = builder.AddType(114, new Node[] { new(0, "MonoBehaviour", "Base") });
+        builder.Add(AtlasPathId, texture, Data(w =>
+        {
+            WriteString(w, "Test SDF Atlas");
+            w.Write(AtlasWidth);
+            w.Write(atlasHeight);
+            w.Write(0u);
+            w.Write((uint)(AtlasWidth * atlasHeight));
+            WriteString(w, "fonts.assets.resS");
+        }));
+        builder.Add(FontPathId, behaviour, Font(fontChars));
+        t.Write("fonts.assets.resS", new byte[AtlasWidth * atlasHeight]);
+        t.Write("classdata.tpk", "");
+        var meta = glyphs.Select(g => new Dictionary<string, object>
+        {
+            ["unicode"] = g.Unicode, ["metrics_w"] = g.W, ["metrics_h"] = g.H, ["bearingX"] = 0.5, ["bearingY"] = g.H,
+            ["advance"] = g.W + 1, ["scale"] = 1.0, ["rect_w"] = g.W, ["rect_h"] = g.H, ["bitmap_file"] = $"{g.Unicode}.bin",
+        });
+        t.Write("glyphs/czech_glyphs.json", JsonSerializer.Serialize(new { glyphs = meta }));
+        foreach (var g in glyphs) t.Write($"glyphs/{g.Unicode}.bin", Enumerable.Repeat(g.Value, g.W * g.H).ToArray());
+        return t.Write("fonts.assets", builder.Build(17));
+    }
+
+    private static int Inject(TempFolder t) =>
+        CzechFontInjector.Inject(t.PathOf("fonts.assets"), t.PathOf("glyphs"), t.PathOf("classdata.tpk"), t.Log.Add);
+
+    /// <summary>The patched font's char table (unicode to glyph index) and glyph rects (by glyph index).</summary>
+    private static (Dictionary<uint, uint> chars, Dictionary<uint, int[]> rects) ReadFont(string assetsPath)
+    {
+        var am = new AssetsManager();
+        var file = am.LoadAssetsFile(assetsPath, false).file;
+        var info = file.AssetInfos.Single(i => i.PathId == FontPathId);
+        file.Reader.Position = info.GetAbsoluteByteOffset(file);
+        var raw = file.Reader.ReadBytes((int)info.ByteSize);
+        am.UnloadAll();
+
+        int p = GlyphTable;
+        var rects = new Dictionary<uint, int[]>();
+        int glyphCount = BitConverter.ToInt32(raw, p);
+        for (int i = 0; i < glyphCount; i++, p += 52)
+            rects[BitConverter.ToUInt32(raw, p + 4)] = Enumerable.Range(0, 4).Select(k => BitConverter.ToInt32(raw, p + 28 + 4 * k)).ToArray();
+        p += 4;
+        var chars = new Dictionary<uint, uint>();
+        int charCount = BitConverter.ToInt32(raw, p);
+        for (int i = 0; i < charCount; i++, p += 16)
+            chars[BitConverter.ToUInt32(raw, p + 8)] = BitConverter.ToUInt32(raw, p + 12);
+        return (chars, rects);
+    }
+
+    /// <summary>Asserts that each glyph's char points at a rect of the atlas that holds its own bitmap.</summary>
+    private static void AssertDrawn(TempFolder t, params Glyph[] glyphs)
+    {
+        var (chars, rects) = ReadFont(t.PathOf("fonts.assets"));
+        byte[] atlas = File.ReadAllBytes(t.PathOf("fonts.assets.resS"));
+        foreach (var g in glyphs)
+        {
+            int[] rect = rects[chars[(uint)g.Unicode]];
+            Assert.Equal(new[] { g.W, g.H }, rect[2..]);
+            for (int y = rect[1]; y < rect[1] + g.H; y++)
+                for (int x = rect[0]; x < rect[0] + g.W; x++)
+                    Assert.Equal(g.Value, atlas[y * AtlasWidth + x]);
+        }
+    }
+
+    [Fact]
+    public void Inject_DrawsMissingGlyphsBelowUsedRows_AndAddsTheirRecords()
+    {
+        using var t = new TempFolder();
+        Setup(t, 256, new uint[] { 97, 99, 115 }, Aacute, Ccaron);
+
+        Assert.Equal(1, Inject(t));
+
+        AssertDrawn(t, Aacute, Ccaron);
+        var (chars, rects) = ReadFont(t.PathOf("fonts.assets"));
+        Assert.Equal(new uint[] { 97, 99, 115, 225, 269 }, chars.Keys);
+        Assert.Equal(new[] { 4, 24 }, rects[chars[225]][..2]);
+        Assert.Contains("FontInject: 1 injected + 0 cloned = 1 fonts patched", t.Log);
+    }
+
+    [Fact]
+    public void Inject_GivesEachGlyphTheRectOfItsOwnBitmap_WhenAnEarlierGlyphIsPresent()
+    {
+        using var t = new TempFolder();
+        Setup(t, 256, new uint[] { 97, 225, 99 }, Aacute, Ccaron);
+
+        Assert.Equal(1, Inject(t));
+
+        AssertDrawn(t, Ccaron);
+    }
+
+    [Fact]
+    public void Inject_ClonesBaseLetters_WhenNoAtlasPageHasRoom()
+    {
+        using var t = new TempFolder();
+        Setup(t, 128, new uint[] { 97, 99, 115 }, Ccaron, Rcaron);
+
+        Assert.Equal(1, Inject(t));
+
+        var (chars, _) = ReadFont(t.PathOf("fonts.assets"));
+        Assert.Equal(chars[99], chars[269]);
+        Assert.False(chars.ContainsKey(345));
+        Assert.All(File.ReadAllBytes(t.PathOf("fonts.assets.resS")), b => Assert.Equal(0, b));
+        Assert.Contains("FontInject: 0 injected + 1 cloned = 1 fonts patched", t.Log);
+    }
+
+    [Theory]
+    [InlineData("fonts.assets", "FontInject: assets file not found")]
+    [InlineData("glyphs", "FontInject: glyphs dir not found, skipping")]
+    [InlineData("glyphs/czech_glyphs.json", "FontInject: czech_glyphs.json not found, skipping")]
+    [InlineData("classdata.tpk", "FontInject: classdata.tpk not found")]
+    public void Inject_ReturnsZero_WhenAnInputIsMissing(string missing, string message)
+    {
+        using var t = new TempFolder();
+        byte[] assets = File.ReadAllBytes(Setup(t, 256, new uint[] { 97 }, Ccaron));
+        if (Directory.Exists(t.PathOf(missing))) Directory.Delete(t.PathOf(missing), true);
+        else File.Delete(t.PathOf(missing));
+
+        Assert.Equal(0, Inject(t));
+
+        Assert.Equal(new[] { message }, t.Log);
+        if (File.Exists(t.PathOf("fonts.assets"))) Assert.Equal(assets, File.ReadAllBytes(t.PathOf("fonts.assets")));
+    }
+}
