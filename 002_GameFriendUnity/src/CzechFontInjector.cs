@@ -153,7 +153,7 @@ public static class CzechFontInjector
         foreach (var kv in atlasTarget) { int a = atlases[kv.Value.pid].Height - kv.Value.startY; if (a > mainAvail) { mainAvail = a; mainPid = kv.Value.pid; } }
 
         // Modify resS atlas pages — patch file directly
-        var atlasRects = new Dictionary<long, List<(int rx, int ry, int rw, int rh)>>();
+        var atlasRects = new Dictionary<long, Dictionary<int, (int rx, int ry, int rw, int rh)>>();
         FileStream? ws = hasResS ? new FileStream(resSPath, FileMode.Open, FileAccess.ReadWrite) : null;
         try
         {
@@ -167,7 +167,7 @@ public static class CzechFontInjector
                 if (ws != null) { ws.Seek(ai.ResSOffset, SeekOrigin.Begin); ws.Read(resData, 0, resData.Length); }
 
                 int px = 4, py = startY, rowMaxH = 0;
-                var rects = new List<(int, int, int, int)>();
+                var rects = new Dictionary<int, (int, int, int, int)>();
                 foreach (var g in czGlyphs)
                 {
                     if (g.Bitmap == null) continue;
@@ -184,7 +184,7 @@ public static class CzechFontInjector
                             // Pixels falling outside the page data or the bitmap are dropped.
                             if (di < resData.Length && si < g.Bitmap.Length) resData[di] = g.Bitmap[si];
                         }
-                    rects.Add((px, py, g.RectW, g.RectH));
+                    rects[g.Unicode] = (px, py, g.RectW, g.RectH);
                     if (g.RectH > rowMaxH) rowMaxH = g.RectH;
                     px += g.RectW + 4;
                 }
@@ -222,13 +222,13 @@ public static class CzechFontInjector
                 // New glyph indices start after the largest existing one. A maximum of 311 gives
                 // 312.
                 int ni = fd.Glyphs.Count > 0 ? fd.Glyphs.Max(g => (int)g.Idx) + 1 : 1;
-                var addG = new List<GlyphEntry>(); var addC = new List<CharEntry>(); int ri = 0;
+                var addG = new List<GlyphEntry>(); var addC = new List<CharEntry>();
                 foreach (var g in missing)
                 {
-                    // Rects are consumed in order. Missing letters beyond the rect count are not
-                    // added.
-                    if (ri >= rects.Count) break;
-                    var (rx, ry, rw, rh) = rects[ri++];
+                    // Each letter takes the rect that holds its own bitmap. Letters that got no
+                    // rect are not added.
+                    if (!rects.TryGetValue(g.Unicode, out var rect)) continue;
+                    var (rx, ry, rw, rh) = rect;
                     uint gidx = (uint)ni++;
                     addG.Add(new GlyphEntry { Idx=gidx, W=g.MetricsW*scale, H=g.MetricsH*scale,
                         BX=g.BearingX*scale, BY=g.BearingY*scale, Adv=g.Advance*scale,
