@@ -16,7 +16,7 @@ public class CzechFontInjectorTests
 
     private static readonly Glyph Aacute = new(225, 6, 5, 0xA1), Ccaron = new(269, 5, 7, 0xC2), Rcaron = new(345, 4, 4, 0xD3);
 
-    /// <summary>Font "Test SDF": glyphs 1 to 3 in rows 0 to 19 of its atlas, and a char a glyph each.</summary>
+    /// <summary>Font "Test SDF": a glyph in rows 0 to 19 of its atlas and a char for each code point.</summary>
     private static byte[] Font(params uint[] unicodes) => Data(w =>
     {
         w.Write(new byte[28]);
