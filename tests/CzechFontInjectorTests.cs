@@ -114,8 +114,11 @@ public class CzechFontInjectorTests
         return (chars, rects);
     }
 
-    /// <summary>Asserts that each glyph's char points at a rect of the atlas that holds its own bitmap.</summary>
-    private static void AssertDrawn(TempFolder t, params Glyph[] glyphs)
+    /// <summary>
+    /// Asserts that each glyph's char points at a rect of the atlas that holds its own bitmap, and
+    /// returns the font as ReadFont reads it.
+    /// </summary>
+    private static (Dictionary<uint, uint> chars, Dictionary<uint, int[]> rects) AssertDrawn(TempFolder t, params Glyph[] glyphs)
     {
         var (chars, rects) = ReadFont(t.PathOf("fonts.assets"));
         byte[] atlas = File.ReadAllBytes(t.PathOf("fonts.assets.resS"));
@@ -127,6 +130,7 @@ public class CzechFontInjectorTests
                 for (int x = rect[0]; x < rect[0] + g.W; x++)
                     Assert.Equal(g.Value, atlas[y * AtlasWidth + x]);
         }
+        return (chars, rects);
     }
 
     [Fact]
@@ -137,8 +141,7 @@ public class CzechFontInjectorTests
 
         Assert.Equal(1, Inject(t));
 
-        AssertDrawn(t, Aacute, Ccaron);
-        var (chars, rects) = ReadFont(t.PathOf("fonts.assets"));
+        var (chars, rects) = AssertDrawn(t, Aacute, Ccaron);
         Assert.Equal(new uint[] { 97, 99, 115, 225, 269 }, chars.Keys);
         Assert.Equal(new[] { 4, 24 }, rects[chars[225]][..2]);
         Assert.Contains("FontInject: 1 injected + 0 cloned = 1 fonts patched", t.Log);
