@@ -8,7 +8,7 @@ namespace GameFriend.Tests;
 public class CzechFontInjectorTests
 {
     private const int AtlasWidth = 64;
-    private const long AtlasPathId = 1, FontPathId = 2;
+    private const long AtlasPathId = 1, FontPathId = 2, SecondPagePathId = 3;
     private const int GlyphTable = 180; // where Font's glyph count stands, after its names and point size
 
     /// <summary>A Czech glyph of czech_glyphs.json, its bitmap filled with Value.</summary>
@@ -16,8 +16,11 @@ public class CzechFontInjectorTests
 
     private static readonly Glyph Aacute = new(225, 6, 5, 0xA1), Ccaron = new(269, 5, 7, 0xC2), Rcaron = new(345, 4, 4, 0xD3);
 
-    /// <summary>Font "Test SDF": a glyph in rows 0 to 19 of its atlas and a char for each code point.</summary>
-    private static byte[] Font(params uint[] unicodes) => Data(w =>
+    /// <summary>
+    /// Font "Test SDF": a glyph in rows 0 to 19 of its atlas and a char for each code point. With two
+    /// pages, every second glyph is on the second page.
+    /// </summary>
+    private static byte[] Font(int pages, uint[] unicodes) => Data(w =>
     {
         w.Write(new byte[28]);
         WriteString(w, "Test SDF");
@@ -36,7 +39,7 @@ public class CzechFontInjectorTests
             foreach (float metric in new[] { 8f, 10f, 0f, 10f, 9f }) w.Write(metric);
             foreach (int r in new[] { 4 + 12 * i, 0, 8, 20 }) w.Write(r);
             w.Write(1f);
-            w.Write(0);
+            w.Write(i % pages);
             w.Write(0);
         }
         w.Write(unicodes.Length);
@@ -47,17 +50,20 @@ public class CzechFontInjectorTests
             w.Write(i + 1);
             w.Write(1f);
         }
-        w.Write(1);
-        w.Write(0);
-        w.Write(AtlasPathId);
+        w.Write(pages);
+        foreach (long pathId in new[] { AtlasPathId, SecondPagePathId }[..pages])
+        {
+            w.Write(0);
+            w.Write(pathId);
+        }
         w.Write(new byte[3000]);
     });
 
     /// <summary>
-    /// Writes fonts.assets (its atlas Texture2D streamed from fonts.assets.resS, and the font), the
-    /// glyphs folder and classdata.tpk.
+    /// Writes fonts.assets (its atlas Texture2D pages streamed from fonts.assets.resS, and the font),
+    /// the glyphs folder and classdata.tpk. The rows in use on the second page hold 0x55.
     /// </summary>
-    private static string Setup(TempFolder t, int atlasHeight, uint[] fontChars, params Glyph[] glyphs)
+    private static string Setup(TempFolder t, int atlasHeight, uint[] fontChars, Glyph[] glyphs, int pages = 1)
     {
         var builder = new AssetsFileBuilder();
         int texture = builder.AddType(28, new Node[] { new(0, "Texture2D", "Base") }
@@ -66,17 +72,21 @@ public class CzechFontInjectorTests
             .Append(new(1, "StreamingInfo", "m_StreamData")).Append(new(2, "unsigned int", "offset", 4))
             .Append(new(2, "unsigned int", "size", 4)).Concat(StringNode(2, "path")));
         int behaviour = builder.AddType(114, new Node[] { new(0, "MonoBehaviour", "Base") });
-        builder.Add(AtlasPathId, texture, Data(w =>
-        {
-            WriteString(w, "Test SDF Atlas");
-            w.Write(AtlasWidth);
-            w.Write(atlasHeight);
-            w.Write(0u);
-            w.Write((uint)(AtlasWidth * atlasHeight));
-            WriteString(w, "fonts.assets.resS");
-        }));
-        builder.Add(FontPathId, behaviour, Font(fontChars));
-        t.Write("fonts.assets.resS", new byte[AtlasWidth * atlasHeight]);
+        int pageSize = AtlasWidth * atlasHeight;
+        foreach (var (pathId, name, page) in new[] { (AtlasPathId, "Test SDF Atlas", 0), (SecondPagePathId, "Test SDF Atlas 2", 1) }[..pages])
+            builder.Add(pathId, texture, Data(w =>
+            {
+                WriteString(w, name);
+                w.Write(AtlasWidth);
+                w.Write(atlasHeight);
+                w.Write((uint)(page * pageSize));
+                w.Write((uint)pageSize);
+                WriteString(w, "fonts.assets.resS");
+            }));
+        builder.Add(FontPathId, behaviour, Font(pages, fontChars));
+        var resS = new byte[pages * pageSize];
+        if (pages == 2) resS.AsSpan(pageSize, AtlasWidth * 20).Fill(0x55);
+        t.Write("fonts.assets.resS", resS);
         t.Write("classdata.tpk", "");
         var meta = glyphs.Select(g => new Dictionary<string, object>
         {
@@ -137,7 +147,7 @@ public class CzechFontInjectorTests
     public void Inject_DrawsMissingGlyphsBelowUsedRows_AndAddsTheirRecords()
     {
         using var t = new TempFolder();
-        Setup(t, 256, new uint[] { 97, 99, 115 }, Aacute, Ccaron);
+        Setup(t, 256, new uint[] { 97, 99, 115 }, new[] { Aacute, Ccaron });
 
         Assert.Equal(1, Inject(t));
 
@@ -151,7 +161,7 @@ public class CzechFontInjectorTests
     public void Inject_GivesEachGlyphTheRectOfItsOwnBitmap_WhenAnEarlierGlyphIsPresent()
     {
         using var t = new TempFolder();
-        Setup(t, 256, new uint[] { 97, 225, 99 }, Aacute, Ccaron);
+        Setup(t, 256, new uint[] { 97, 225, 99 }, new[] { Aacute, Ccaron });
 
         Assert.Equal(1, Inject(t));
 
@@ -159,10 +169,23 @@ public class CzechFontInjectorTests
     }
 
     [Fact]
+    public void Inject_MeasuresEachAtlasPageByTheGlyphsOnIt()
+    {
+        using var t = new TempFolder();
+        Setup(t, 256, new uint[] { 97, 99, 115 }, new[] { Aacute }, pages: 2);
+        byte[] secondPage = File.ReadAllBytes(t.PathOf("fonts.assets.resS"))[(AtlasWidth * 256)..];
+
+        Assert.Equal(1, Inject(t));
+
+        AssertDrawn(t, Aacute);
+        Assert.Equal(secondPage, File.ReadAllBytes(t.PathOf("fonts.assets.resS"))[(AtlasWidth * 256)..]);
+    }
+
+    [Fact]
     public void Inject_ClonesBaseLetters_WhenNoAtlasPageHasRoom()
     {
         using var t = new TempFolder();
-        Setup(t, 128, new uint[] { 97, 99, 115 }, Ccaron, Rcaron);
+        Setup(t, 128, new uint[] { 97, 99, 115 }, new[] { Ccaron, Rcaron });
 
         Assert.Equal(1, Inject(t));
 
@@ -181,7 +204,7 @@ public class CzechFontInjectorTests
     public void Inject_ReturnsZero_WhenAnInputIsMissing(string missing, string message)
     {
         using var t = new TempFolder();
-        byte[] assets = File.ReadAllBytes(Setup(t, 256, new uint[] { 97 }, Ccaron));
+        byte[] assets = File.ReadAllBytes(Setup(t, 256, new uint[] { 97 }, new[] { Ccaron }));
         if (Directory.Exists(t.PathOf(missing))) Directory.Delete(t.PathOf(missing), true);
         else File.Delete(t.PathOf(missing));
 

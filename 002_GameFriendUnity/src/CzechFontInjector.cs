@@ -34,25 +34,26 @@ public static class CzechFontInjector
         var czGlyphs = LoadGlyphs(glyphsDir, metaPath);
         if (czGlyphs.Count == 0) return 0;
 
+        var am = new AssetsManager();
         try
         {
-            return InjectInternal(assetsPath, czGlyphs, classdataPath, log);
+            return InjectInternal(am, assetsPath, czGlyphs, classdataPath, log);
         }
         catch (Exception ex)
         {
+            am.UnloadAll();
             log($"FontInject ERROR: {ex.Message}");
             return 0;
         }
     }
 
-    static int InjectInternal(string assetsPath, List<CzGlyph> czGlyphs, string classdataPath,
+    static int InjectInternal(AssetsManager am, string assetsPath, List<CzGlyph> czGlyphs, string classdataPath,
         Action<string> log)
     {
         var resSPath = assetsPath + ".resS";
         bool hasResS = File.Exists(resSPath);
         log($"FontInject: {czGlyphs.Count} Czech glyphs, resS={hasResS}");
 
-        var am = new AssetsManager();
         am.LoadClassPackage(classdataPath);
         var inst = am.LoadAssetsFile(assetsPath, false);
         var af = inst.file;
@@ -110,7 +111,8 @@ public static class CzechFontInjector
         // Next free Y per atlas
         var nextY = new Dictionary<long, int>();
         // Scans every font, including ones skipped above, so glyphs from any font sharing an atlas
-        // count as used rows. Only each font's first atlas is measured.
+        // count as used rows. Each glyph counts on the page of its atlas index; an index outside
+        // the font's page list counts on its first page.
         foreach (var info in af.AssetInfos)
         {
             if (info.TypeId != 114 || info.ByteSize < 3000) continue;
@@ -119,11 +121,14 @@ public static class CzechFontInjector
                 af.Reader.Position = info.GetAbsoluteByteOffset(af);
                 var fd2 = ParseFont(af.Reader.ReadBytes((int)info.ByteSize), info.PathId);
                 if (fd2 == null || fd2.AtlasPathIds.Count == 0) continue;
-                long atlasPid = fd2.AtlasPathIds[0];
-                // The used height is the lowest rect bottom. For example, RY 900 and RH 40 give
-                // 940.
-                int maxY = fd2.Glyphs.Count > 0 ? fd2.Glyphs.Max(g => g.RY + g.RH) : 0;
-                if (!nextY.ContainsKey(atlasPid) || maxY > nextY[atlasPid]) nextY[atlasPid] = maxY;
+                foreach (var g in fd2.Glyphs)
+                {
+                    long atlasPid = fd2.AtlasPathIds[(uint)g.AtlasIdx < (uint)fd2.AtlasPathIds.Count ? g.AtlasIdx : 0];
+                    // The used height is the lowest rect bottom. For example, RY 900 and RH 40
+                    // give 940.
+                    int maxY = g.RY + g.RH;
+                    if (!nextY.ContainsKey(atlasPid) || maxY > nextY[atlasPid]) nextY[atlasPid] = maxY;
+                }
             } catch { }
         }
 
@@ -293,7 +298,7 @@ public static class CzechFontInjector
     /// </summary>
     static List<CzGlyph> LoadGlyphs(string dir, string metaPath)
     {
-        var doc = JsonDocument.Parse(File.ReadAllText(metaPath));
+        using var doc = JsonDocument.Parse(File.ReadAllText(metaPath));
         var list = new List<CzGlyph>();
         foreach (var g in doc.RootElement.GetProperty("glyphs").EnumerateArray())
         {
