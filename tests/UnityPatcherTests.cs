@@ -62,7 +62,10 @@ public class UnityPatcherTests
         t.Write("pack/a.txt", "text");
         t.Write("game/Game_Data/aa/cz.bundle.backup", new byte[1000]);
         t.Write("game/Game_Data/aa/cz.bundle", new byte[900]);
-        string inner = """{"m_Hash":"ab","m_Crc":3141592653,"m_Timeout":0,"m_BundleName":"cz","m_BundleSize":1000,"m_ClearCache":false}""";
+        t.Write("game/Game_Data/aa/dd.bundle.backup", new byte[99]);
+        t.Write("game/Game_Data/aa/dd.bundle", new byte[100]);
+        string inner = """{"m_Hash":"ab","m_Crc":3141592653,"m_Timeout":0,"m_BundleName":"cz","m_BundleSize":1000,"m_ClearCache":false}"""
+            + """{"m_Hash":"cd","m_Crc":271828,"m_BundleName":"dd","m_BundleSize":99,"m_ClearCache":false}""";
         string b64 = Convert.ToBase64String(Encoding.Unicode.GetBytes(inner));
         t.Write("game/Game_Data/aa/catalog.json", $$"""{"m_LocatorId":"x","m_ExtraDataString":"{{b64}}"}""");
         var bin = new byte[32];
@@ -83,10 +86,29 @@ public class UnityPatcherTests
         Assert.Equal(inner.Length, json.Length);
         Assert.Contains("\"m_Crc\":0         ,", json);
         Assert.Contains("\"m_BundleSize\":900 ,", json);
+        Assert.Contains("\"m_Crc\":0    ,\"m_BundleName\":\"dd\",\"m_BundleSize\":100,", json);
         var expected = new byte[32];
         expected[20] = 7;
         Assert.Equal(expected, File.ReadAllBytes(t.PathOf("game/Game_Data/aa/catalog.bin")));
         Assert.Equal(bin, File.ReadAllBytes(t.PathOf("game/Game_Data/aa/catalog.bin.backup")));
+    }
+
+    [Fact]
+    public async Task Uninstall_WorksInTheDataFolderThatInstallUsed()
+    {
+        using var t = new TempFolder();
+        t.Write("pack/cz.txt", "přidaný");
+        var config = TempFolder.Config("""
+            {"game":{"data_folder":"Game_Data"},"install":{"data":"Game_Data/StreamingAssets","files":[{"source":"cz.txt","dest":"cz.txt"}]},
+             "uninstall":{"delete":["cz.txt"]}}
+            """);
+        var patcher = new UnityPatcher();
+        await patcher.Install(config, t.PathOf("pack"), t.PathOf("game"), t.Log.Add, _ => { });
+
+        var result = await patcher.Uninstall(config, t.PathOf("game"), t.Log.Add);
+
+        Assert.Equal(new(true, 1), result);
+        Assert.False(File.Exists(t.PathOf("game/Game_Data/StreamingAssets/cz.txt")));
     }
 
     [Fact]

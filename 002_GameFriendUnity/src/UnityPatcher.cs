@@ -31,7 +31,7 @@ public class UnityPatcher : IEnginePatcher
             return true;
 
         // Without an engine name, a data folder and no Paks path are taken to mean a Unity layout.
-        if (!string.IsNullOrEmpty(config.Game.DataFolder) && config.Game.PaksPath == null)
+        if (!string.IsNullOrEmpty(config.Game.DataFolder) && config.Game.PaksPath == null && config.Game.Engine == null)
             return true;
 
         if (!string.IsNullOrEmpty(config.Game.GameFolder) && config.Game.PaksPath == null && config.Game.Engine == null)
@@ -43,8 +43,7 @@ public class UnityPatcher : IEnginePatcher
     public Task<InstallResult> Install(DatConfig config, string tempDir, string gamePath,
         Action<string> log, Action<int> progress)
     {
-        // The install path prefers Install.Data, but Uninstall does not. If the two resolve
-        // differently, uninstall looks in a different folder.
+        // The install path prefers Install.Data, and Uninstall looks in the same folder.
         string dataFolder = config.Install.Data ?? config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
         string basePath = Path.Combine(gamePath, dataFolder);
 
@@ -137,7 +136,7 @@ public class UnityPatcher : IEnginePatcher
 
     public Task<UninstallResult> Uninstall(DatConfig config, string gamePath, Action<string> log)
     {
-        string dataFolder = config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
+        string dataFolder = config.Install.Data ?? config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
         string basePath = Path.Combine(gamePath, dataFolder);
         int removed = 0;
 
@@ -198,14 +197,21 @@ public class UnityPatcher : IEnginePatcher
             {
                 // Strips the seven characters of ".backup", so "Language.txt.backup" restores to
                 // "Language.txt". This sweep finds every leftover backup under the data folder,
-                // not only the ones made by patches, and a failure part-way silently ends the
-                // sweep.
+                // not only the ones made by patches. A backup that fails is logged and the sweep
+                // goes on.
                 string original = backup[..^7]; // Remove .backup
-                File.Copy(backup, original, overwrite: true);
-                File.Delete(backup);
                 string rel = Path.GetRelativePath(basePath, original);
-                log($"Obnoveno (patch): {rel}");
-                removed++;
+                try
+                {
+                    File.Copy(backup, original, overwrite: true);
+                    File.Delete(backup);
+                    log($"Obnoveno (patch): {rel}");
+                    removed++;
+                }
+                catch (Exception ex)
+                {
+                    log($"ERROR [{rel}]: {ex.Message}");
+                }
             }
         }
         catch { }
@@ -284,10 +290,9 @@ public class UnityPatcher : IEnginePatcher
         progress(20);
 
         // === Do the actual patching with AssetsTools.NET ===
+        var am = new AssetsManager();
         try
         {
-            var am = new AssetsManager();
-
             // Load class package from embedded resource
             var asm = Assembly.GetExecutingAssembly();
             string? tpkResource = asm.GetManifestResourceNames()
@@ -390,6 +395,7 @@ public class UnityPatcher : IEnginePatcher
         catch (Exception ex)
         {
             log($"ERROR při patchování: {ex.Message}");
+            am.UnloadAll();
 
             // Restore from backup
             string backupPath = targetPath + ".backup";
@@ -662,17 +668,18 @@ public class UnityPatcher : IEnginePatcher
 
             // Find bundle size string (e.g., "m_BundleSize":7917086)
             string sizeStr = $"\"m_BundleSize\":{originalSize}";
-            int sizeIdx = json.IndexOf(sizeStr, StringComparison.Ordinal);
+            // A longer number that starts with the same digits is not this size.
+            var sizeMatch = System.Text.RegularExpressions.Regex.Match(json, sizeStr + @"(?!\d)");
+            int sizeIdx = sizeMatch.Success ? sizeMatch.Index : -1;
 
             if (sizeIdx >= 0)
             {
                 // Find preceding m_Crc
                 string crcBase = "\"m_Crc\":";
                 // m_Crc is looked for only in the 200 characters before the size entry, and the
-                // first hit at or after that point is taken. If the m_Crc of an earlier bundle
-                // falls inside that window, it is the one chosen.
+                // last hit before it is taken, so an earlier bundle's m_Crc is not chosen.
                 int searchStart = Math.Max(0, sizeIdx - 200);
-                int crcIdx = json.IndexOf(crcBase, searchStart, StringComparison.Ordinal);
+                int crcIdx = json.LastIndexOf(crcBase, sizeIdx, sizeIdx - searchStart + 1, StringComparison.Ordinal);
 
                 // A match past sizeIdx belongs to a later entry, so it is ignored.
                 if (crcIdx >= 0 && crcIdx <= sizeIdx)
@@ -685,22 +692,26 @@ public class UnityPatcher : IEnginePatcher
                         string crcValue = json.Substring(valStart, valEnd - valStart).Trim();
                         string oldCrcEntry = $"\"m_Crc\":{crcValue}";
 
+                        // The zeroed CRC frees all but one of its digits for a new size that has
+                        // more digits than the old one. A size that needs more room than that
+                        // would change the JSON length, so the original size stays.
+                        if ($"{newSize}".Length - $"{originalSize}".Length > crcValue.Length - 1) newSize = originalSize;
+                        int grow = Math.Max(0, $"{newSize}".Length - $"{originalSize}".Length);
+
                         // Zero CRC with space padding (keeps total length constant)
-                        string newCrcEntry = $"\"m_Crc\":0".PadRight(oldCrcEntry.Length);
-                        // Replace touches every occurrence of this exact text, not only the one
-                        // found near sizeIdx. Padding with spaces keeps the entry as long as
-                        // before, so the total decoded JSON length stays the same; for example
-                        // "m_Crc":3141592653 (18 chars) becomes "m_Crc":0 followed by ten spaces.
-                        json = json.Replace(oldCrcEntry, newCrcEntry);
+                        string newCrcEntry = $"\"m_Crc\":0".PadRight(oldCrcEntry.Length - grow);
+                        // Only the entry found near sizeIdx is changed, in place. Padding with
+                        // spaces keeps the entry as long as before, less any digits the size
+                        // takes, so the total decoded JSON length stays the same; for example
+                        // "m_Crc":3141592653 (18 chars) becomes "m_Crc":0 followed by nine spaces.
+                        json = json.Remove(crcIdx, oldCrcEntry.Length).Insert(crcIdx, newCrcEntry);
+                        sizeIdx -= grow;
 
                         // Set size in-place with space padding (NO separate replace to avoid collision)
                         // Use original string for replacement, then pad result back to original length
                         string oldSizeEntry = $"\"m_BundleSize\":{originalSize}";
-                        // If the new size has more digits than the old one, PadRight does nothing
-                        // and the string grows. Only a new size that is the same length or shorter
-                        // keeps the JSON length constant.
                         string newSizeEntry = $"\"m_BundleSize\":{newSize}".PadRight(oldSizeEntry.Length);
-                        json = json.Replace(oldSizeEntry, newSizeEntry);
+                        json = json.Remove(sizeIdx, oldSizeEntry.Length).Insert(sizeIdx, newSizeEntry);
 
                         log($"CRC patch: {bundleName} CRC={crcValue}→0 (padded), Size={originalSize}→{newSize}");
                         patched++;
