@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using AssetsTools.NET;
 
 namespace GameFriend.Tests;
 
@@ -66,7 +67,7 @@ internal class AssetsFileBuilder
             w.Write(classId);
             w.Write((byte)0);
             w.Write((short)-1);
-            w.Write(new byte[classId == 114 ? 32 : 16]);
+            w.Write(new byte[classId == (int)AssetClassID.MonoBehaviour ? 32 : 16]);
             var strings = new MemoryStream();
             w.Write(tree.Length);
             w.Write(tree.Sum(n => (Common.ContainsKey(n.Type) ? 0 : n.Type.Length + 1) + (Common.ContainsKey(n.Name) ? 0 : n.Name.Length + 1)));

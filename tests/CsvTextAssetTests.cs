@@ -1,3 +1,4 @@
+using AssetsTools.NET;
 using GameFriend.Unity;
 using static GameFriend.Tests.AssetsFileBuilder;
 
@@ -16,7 +17,7 @@ public class CsvTextAssetTests
     private static byte[] ResourcesAssets(string english)
     {
         var builder = new AssetsFileBuilder();
-        int textAsset = builder.AddType(49, new Node[] { new(0, "TextAsset", "Base") }
+        int textAsset = builder.AddType((int)AssetClassID.TextAsset, new Node[] { new(0, "TextAsset", "Base") }
             .Concat(StringNode(1, "m_Name")).Concat(StringNode(1, "m_Script")));
         return builder.Add(1, textAsset, TextAsset("deDE", "key,de\nhello,hallo\n"))
             .Add(2, textAsset, TextAsset("enUS", english))

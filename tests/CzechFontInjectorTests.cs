@@ -1,4 +1,5 @@
 using System.Text.Json;
+using AssetsTools.NET;
 using AssetsTools.NET.Extra;
 using GameFriend.Unity;
 using static GameFriend.Tests.AssetsFileBuilder;
@@ -66,12 +67,12 @@ public class CzechFontInjectorTests
     private static string Setup(TempFolder t, int atlasHeight, uint[] fontChars, Glyph[] glyphs, int pages = 1)
     {
         var builder = new AssetsFileBuilder();
-        int texture = builder.AddType(28, new Node[] { new(0, "Texture2D", "Base") }
+        int texture = builder.AddType((int)AssetClassID.Texture2D, new Node[] { new(0, "Texture2D", "Base") }
             .Concat(StringNode(1, "m_Name"))
             .Append(new(1, "int", "m_Width", 4)).Append(new(1, "int", "m_Height", 4))
             .Append(new(1, "StreamingInfo", "m_StreamData")).Append(new(2, "unsigned int", "offset", 4))
             .Append(new(2, "unsigned int", "size", 4)).Concat(StringNode(2, "path")));
-        int behaviour = builder.AddType(114, new Node[] { new(0, "MonoBehaviour", "Base") });
+        int behaviour = builder.AddType((int)AssetClassID.MonoBehaviour, new Node[] { new(0, "MonoBehaviour", "Base") });
         int pageSize = AtlasWidth * atlasHeight;
         foreach (var (pathId, name, page) in new[] { (AtlasPathId, "Test SDF Atlas", 0), (SecondPagePathId, "Test SDF Atlas 2", 1) }[..pages])
             builder.Add(pathId, texture, Data(w =>

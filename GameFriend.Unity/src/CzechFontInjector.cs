@@ -67,7 +67,7 @@ public static class CzechFontInjector
 
         foreach (var info in af.AssetInfos)
         {
-            if (info.TypeId != 28) continue; // Texture2D
+            if (info.TypeId != (int)AssetClassID.Texture2D) continue;
             try
             {
                 var tex = am.GetBaseField(inst, info);
@@ -96,7 +96,7 @@ public static class CzechFontInjector
         {
             // This filter must match the one in the next pass so both passes see the same
             // behaviours.
-            if (info.TypeId != 114 || info.ByteSize < 3000) continue;
+            if (info.TypeId != (int)AssetClassID.MonoBehaviour || info.ByteSize < 3000) continue;
             af.Reader.Position = info.GetAbsoluteByteOffset(af);
             var raw = af.Reader.ReadBytes((int)info.ByteSize);
             var fd = ParseFont(raw, info.PathId);
@@ -115,7 +115,7 @@ public static class CzechFontInjector
         // the font's page list counts on its first page.
         foreach (var info in af.AssetInfos)
         {
-            if (info.TypeId != 114 || info.ByteSize < 3000) continue;
+            if (info.TypeId != (int)AssetClassID.MonoBehaviour || info.ByteSize < 3000) continue;
             try
             {
                 af.Reader.Position = info.GetAbsoluteByteOffset(af);

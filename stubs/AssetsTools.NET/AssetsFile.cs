@@ -41,7 +41,7 @@ public class AssetsFile
             int classId = Reader.ReadInt32();
             Reader.ReadByte();  // isStrippedType
             Reader.ReadInt16(); // scriptTypeIndex
-            Reader.ReadBytes(classId == 114 ? 32 : 16); // scriptId (MonoBehaviour only) and typeHash
+            Reader.ReadBytes(classId == (int)AssetClassID.MonoBehaviour ? 32 : 16); // scriptId (MonoBehaviour only) and typeHash
             TypeTreeNode? tree = Metadata.TypeTreeEnabled ? TypeTreeNode.Read(Reader, version) : null;
             if (version >= 21 && Metadata.TypeTreeEnabled) Reader.ReadBytes(Reader.ReadInt32() * 4);
             Metadata.Types.Add((classId, tree));
