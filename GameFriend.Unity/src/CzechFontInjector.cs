@@ -1,4 +1,4 @@
-using System.Text; using System.Text.Json; using System.Diagnostics;
+using System.Text; using System.Text.Json;
 using AssetsTools.NET; using AssetsTools.NET.Extra;
 
 namespace GameFriend.Unity;
@@ -375,7 +375,7 @@ public static class CzechFontInjector
         try
         {
             using var ms = new MemoryStream(); using var w = new BinaryWriter(ms);
-            w.Write(orig, 0, fd.GlyphTableOffset); w.Write((int)(fd.GlyphCount + addG.Count));
+            w.Write(orig, 0, fd.GlyphTableOffset); w.Write(fd.GlyphCount + addG.Count);
             w.Write(orig, fd.GlyphTableOffset + 4, fd.GlyphCount * 52);
             foreach (var g in addG)
             {

@@ -53,7 +53,7 @@ public class UnityPatcher : IEnginePatcher
             return PatchCsvTextAsset(config, tempDir, gamePath, basePath, log, progress);
         }
 
-        // === FILE COPY (original logic) ===
+        // === FILE COPY ===
         var files = config.Install.Files;
         int total = files.Count;
         int copied = 0, errors = 0;
