@@ -43,8 +43,7 @@ public class UnityPatcher : IEnginePatcher
     public Task<InstallResult> Install(DatConfig config, string tempDir, string gamePath,
         Action<string> log, Action<int> progress)
     {
-        // The install path prefers Install.Data, and Uninstall looks in the same folder.
-        string dataFolder = config.Install.Data ?? config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
+        string dataFolder = DataFolder(config);
         string basePath = Path.Combine(gamePath, dataFolder);
 
         // === CSV TextAsset patching (AssetsTools.NET) ===
@@ -136,7 +135,7 @@ public class UnityPatcher : IEnginePatcher
 
     public Task<UninstallResult> Uninstall(DatConfig config, string gamePath, Action<string> log)
     {
-        string dataFolder = config.Install.Data ?? config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
+        string dataFolder = DataFolder(config);
         string basePath = Path.Combine(gamePath, dataFolder);
         int removed = 0;
 
@@ -681,8 +680,7 @@ public class UnityPatcher : IEnginePatcher
                 int searchStart = Math.Max(0, sizeIdx - 200);
                 int crcIdx = json.LastIndexOf(crcBase, sizeIdx, sizeIdx - searchStart + 1, StringComparison.Ordinal);
 
-                // A match past sizeIdx belongs to a later entry, so it is ignored.
-                if (crcIdx >= 0 && crcIdx <= sizeIdx)
+                if (crcIdx >= 0)
                 {
                     int valStart = crcIdx + crcBase.Length;
                     int valEnd = json.IndexOf(',', valStart);
@@ -814,6 +812,10 @@ public class UnityPatcher : IEnginePatcher
         }
         return -1;
     }
+
+    /// <summary>The data folder that Install writes to and Uninstall cleans: Install.Data first.</summary>
+    private static string DataFolder(DatConfig config) =>
+        config.Install.Data ?? config.Game.DataFolder ?? (config.Game.GameFolder + "_Data");
 
     private static bool IsWithin(string root, string path)
     {
